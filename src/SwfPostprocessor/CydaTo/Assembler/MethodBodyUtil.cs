@@ -1,0 +1,105 @@
+using System;
+using SwfLibrary.Abc;
+using SwfLibrary.Abc.Traits;
+using SwfLibrary.Abc.Utils;
+using SwfLibrary.Utils;
+using SwfPostprocessor.CydaTo.Disassembler;
+using SwfPostprocessor.CydaTo.InstructionList;
+using SwfPostprocessor.CydaTo.Util;
+
+namespace SwfPostprocessor.CydaTo.Assembler
+{
+	public class MethodBodyUtil
+	{
+		/// <summary>
+		/// Prints nothing when the method body cannot be found among any script's traits.
+		/// </summary>
+		public static void ReverseLookup(DisassembledMethodBody dmb, bool printInstructions)
+		{
+			var name = GetMethodBodyName(dmb);
+			if (name == null)
+				return;
+
+			Console.WriteLine(name);
+			if (printInstructions)
+			{
+				InstructionListPrinter.Print(dmb.InstructionListItems, dmb.Abc);
+			}
+		}
+
+		public static string GetMethodBodyName(DisassembledMethodBody dmb)
+		{
+			string methodName = null;
+			foreach (var script in dmb.Abc.ScriptInfos)
+			{
+				methodName = RecurseTraits(script, dmb.Abc, dmb.Body.Method.Value, string.Empty);
+				if (methodName != null)
+					break;
+			}
+
+			return methodName;
+		}
+		
+		/// <summary>
+		/// Returns the class-qualified name built up in str, or null when the method index is not
+		/// found below this object.
+		/// </summary>
+		private static string RecurseTraits(IHasTraits traitsObject, Abc46 abc, uint value, string str)
+		{
+			foreach (var t in traitsObject.Traits)
+			{
+				// RECURSE CLASS
+				if (t.Body is TraitClass)
+				{
+					var body = (TraitClass)t.Body;
+					var classInfo = abc.Classes[(int)body.ClassI];
+					var instanceInfo = abc.Instances[(int)body.ClassI];
+					// The class name is appended before any match is tested, so a match in a later
+					// class still carries the earlier class names.
+					str += NameUtil.ResolveMultiname(abc, (int)instanceInfo.Name);
+					{
+						uint method = classInfo.CInit.Value;
+						if (method == value)
+						{
+							return str + "cinit";
+						}					
+					}												
+					{
+						uint method = instanceInfo.IInit.Value;
+						if (method == value)
+						{
+							return str + "iinit";
+						}					
+					}
+					
+					var classTrait = RecurseTraits(classInfo, abc, value, str);
+					if (classTrait != null)
+					{
+						// The nested result already contains str, so the prefix ends up appearing
+						// twice in the result.
+						return str + classTrait;
+					}
+					var instanceTrait = RecurseTraits(instanceInfo, abc, value, str);
+					if (instanceTrait != null)
+					{
+						return str + instanceTrait;
+					}
+
+				}
+				// recurses method
+				else if (t.Body is TraitMethod)
+				{
+					var body = (TraitMethod) t.Body;
+					uint method = body.Method.Value;
+					if (method == value)
+					{
+						return str + NameUtil.ResolveMultiname(abc, (int) t.Name);
+					}
+				}
+			}
+
+			return null;
+		}
+
+	}
+}
