@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SwfLibrary.Abc;
-using SwfLibrary.Avm2.ActionSet;
-using SwfPostprocessor.CydaTo.BasicBlock;
-using SwfPostprocessor.CydaTo.Decompiling;
 
 namespace SwfPostprocessor.CydaTo.Util
 {
