@@ -13,8 +13,7 @@ namespace SwfPostprocessor
     {
         public static int Main(string[] args)
         {
-            // Elapsed time is printed as seconds and milliseconds only, so minutes and hours are
-            // not shown.
+            // Elapsed time is printed as whole seconds and milliseconds.
             var start = DateTime.Now;
 
             // The lookup tables must be set up before any configuration parses or compiles
@@ -36,7 +35,7 @@ namespace SwfPostprocessor
             }
             var end = DateTime.Now;
             var time = end - start;
-            Console.WriteLine("Done : Total: {0}sec {1}ms", time.Seconds, time.Milliseconds);
+            Console.WriteLine("Done : Total: {0}sec {1}ms", (int)time.TotalSeconds, time.Milliseconds);
             return 0;
         }
 

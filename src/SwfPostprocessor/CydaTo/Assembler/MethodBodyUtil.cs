@@ -54,35 +54,34 @@ namespace SwfPostprocessor.CydaTo.Assembler
 					var body = (TraitClass)t.Body;
 					var classInfo = abc.Classes[(int)body.ClassI];
 					var instanceInfo = abc.Instances[(int)body.ClassI];
-					// The class name is appended before any match is tested, so a match in a later
-					// class still carries the earlier class names.
-					str += NameUtil.ResolveMultiname(abc, (int)instanceInfo.Name);
+					// The class name is prefixed for this class only, so a later class does not carry
+					// the earlier class names.
+					var name = str + NameUtil.ResolveMultiname(abc, (int)instanceInfo.Name);
 					{
 						uint method = classInfo.CInit.Value;
 						if (method == value)
 						{
-							return str + "cinit";
+							return name + "cinit";
 						}					
 					}												
 					{
 						uint method = instanceInfo.IInit.Value;
 						if (method == value)
 						{
-							return str + "iinit";
+							return name + "iinit";
 						}					
 					}
 					
-					var classTrait = RecurseTraits(classInfo, abc, value, str);
+					var classTrait = RecurseTraits(classInfo, abc, value, name);
 					if (classTrait != null)
 					{
-						// The nested result already contains str, so the prefix ends up appearing
-						// twice in the result.
-						return str + classTrait;
+						// The nested result already starts with the class name.
+						return classTrait;
 					}
-					var instanceTrait = RecurseTraits(instanceInfo, abc, value, str);
+					var instanceTrait = RecurseTraits(instanceInfo, abc, value, name);
 					if (instanceTrait != null)
 					{
-						return str + instanceTrait;
+						return instanceTrait;
 					}
 
 				}
