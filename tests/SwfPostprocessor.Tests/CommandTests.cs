@@ -83,11 +83,15 @@ namespace SwfPostprocessor.Tests
         }
 
         [Fact]
-        public void DasmOfAMissingFileEndsInError()
+        public void DasmOfAMissingOrForeignFileEndsInError()
         {
             string output;
             Assert.Equal(-1, ProgramRunner.Run(out output, "-d", Path.Combine(_folder, "missing.swf")));
             Assert.Contains("ERROR: ", output);
+
+            File.WriteAllText(_payloadPath, "GIF89a, not a SWF");
+            Assert.Equal(-1, ProgramRunner.Run(out output, "-d", _payloadPath));
+            Assert.Contains("ERROR: Not a SWF file : GIF", output);
         }
 
         [Fact]

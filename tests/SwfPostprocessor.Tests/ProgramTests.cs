@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using SwfLibrary.Abc;
 using SwfLibrary.Types;
@@ -28,6 +29,23 @@ namespace SwfPostprocessor.Tests
             Assert.StartsWith("Usage : -upp", output);
             Assert.Equal(0, ProgramRunner.Run(out output, "-unknown"));
             Assert.StartsWith("Usage : -upp", output);
+        }
+
+        [Fact]
+        public void NamesEachBodyByItsOwnClassOnly()
+        {
+            var builder = new AbcBuilder();
+            var first = builder.Method("first");
+            var second = builder.Method("second");
+            builder.Class("A", 0, Tuple.Create("first", first));
+            builder.Class("B", 0, Tuple.Create("second", second));
+            var scripts = builder.Abc.ScriptInfos;
+            scripts[0].Traits.AddRange(scripts[1].Traits);
+            scripts.RemoveAt(1);
+
+            var body = builder.Body(second, new byte[0]);
+
+            Assert.Equal("public::Bpublic::second", MethodBodyUtil.GetMethodBodyName(new DisassembledMethodBody(body, builder.Abc)));
         }
 
         /// <summary>

@@ -11,10 +11,5 @@ namespace SwfLibrary.Types
         {
             get { return 3; }
         }
-
-        public override string ToString()
-        {
-            return Value.ToString();
-        }
     }
 }
