@@ -23,7 +23,7 @@ namespace SwfPostprocessor.CydaTo.Analyzer
                     case Op.GetLocal1:
                     case Op.GetLocal2:
                     case Op.GetLocal3:
-                        count = Math.Max(count, command.OpCode - (byte)Op.GetLocal0 + 1);
+                        count = Math.Max(count, command.GetLocal() + 1);
                         break;
                     case Op.SetLocal0:
                     case Op.SetLocal1:
