@@ -97,10 +97,40 @@ namespace SwfPostprocessor.Tests
             Assert.Equal(expected.ToArray(), body.Code);
             Assert.Equal(new[] { expected["from"], expected["to"], expected["target"] },
                 new[] { exception.From, exception.To, exception.Target }.Select(offset => (int)offset));
-            Assert.Equal(3u, body.LocalCount.Value);
+            Assert.Equal(10u, body.LocalCount.Value);
             Assert.Equal(2u, body.MaxScopeDepth.Value);
             // One value at most is on the stack; the graph's estimate adds block peaks along a path.
             Assert.InRange(body.MaxStack.Value, 1u, 6u);
+        }
+
+        /// <summary>
+        /// try { return foo(); } catch (e) { return null; }: the range ends right after the
+        /// return. A NEED_REST method whose code reads register 0 only keeps register 1.
+        /// </summary>
+        [Fact]
+        public void ReassemblyKeepsTheCallInItsTryRangeAndNeverLowersTheLocalCount()
+        {
+            Program.InitUtils();
+            var builder = new AbcBuilder();
+            var code = new CodeWriter().Emit(Op.GetLocal0).Emit(Op.PushScope)
+                .Mark("from").Emit(Op.GetLocal0).Emit(Op.CallProperty, builder.QName("", "foo"), 0).Mark("return").Emit(Op.ReturnValue)
+                .Mark("target").Emit(Op.Pop).Emit(Op.PushNull).Emit(Op.ReturnValue);
+            var body = builder.Body(builder.Method(), code.ToArray(), 0, 1, 0);
+            var exception = new ExceptionInfo { From = (U30)(uint)code["from"], To = (U30)(uint)code["target"], Target = (U30)(uint)code["target"] };
+            body.Exceptions.Add(exception);
+            var rest = builder.Method();
+            builder.Abc.Methods[rest].Flags = 0x04;
+            var restBody = builder.Body(rest, new CodeWriter().Emit(Op.GetLocal0).Emit(Op.PushScope).Emit(Op.ReturnVoid).ToArray(), 0, 2, 0);
+
+            foreach (var each in new[] { body, restBody })
+            {
+                new DmbAssembler().RecompileBody(new MethodBodyDisassembler().Disassemble(each, builder.Abc), 0);
+            }
+
+            Assert.Equal(code.ToArray(), body.Code);
+            Assert.Equal(new[] { code["from"], code["return"], code["target"] },
+                new[] { exception.From, exception.To, exception.Target }.Select(offset => (int)offset));
+            Assert.Equal(2u, restBody.LocalCount.Value);
         }
     }
 }

@@ -52,8 +52,8 @@ namespace SwfPostprocessor.CydaTo.Assembler
 			
 			int maxLocalCount = _localanalyzer.GetMaxLocalCount(dmb.InstructionListItems);
 			// LocalCount is only ever raised, never lowered, and only once the analyzed count
-			// exceeds the parameter count.
-			if (maxLocalCount > paramc.Value)
+			// exceeds both the parameter count and the count the body already has.
+			if (maxLocalCount > paramc.Value && maxLocalCount > body.LocalCount.Value)
 			{
 				body.LocalCount = new U30 { Value = (uint)maxLocalCount };
 			}

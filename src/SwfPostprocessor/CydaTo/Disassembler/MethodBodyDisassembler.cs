@@ -105,9 +105,9 @@ namespace SwfPostprocessor.CydaTo.Disassembler
           foreach (AsExceptionMarker toRemove in addBeforeReturn)
             markersForAddr.Remove(toRemove);
 
-          // End markers following a return are placed two items back, ahead of the return, so the
-          // exception range closes before the method exits.
-          dmb.InstructionListItems.Insert(dmb.InstructionListItems.Count - 2, new AsExceptionMarkerItem { Markers = addBeforeReturn });
+          // End markers following a return are placed right before the return, ahead of any label
+          // just added at this address, so the exception range closes before the method exits.
+          dmb.InstructionListItems.Insert(dmb.InstructionListItems.LastIndexOf(prevcommand), new AsExceptionMarkerItem { Markers = addBeforeReturn });
         }
       }
 
