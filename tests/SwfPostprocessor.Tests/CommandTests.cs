@@ -116,6 +116,11 @@ namespace SwfPostprocessor.Tests
 
             var strings = _builder.Abc.ConstantPool.StringTable;
             Assert.Equal(Enumerable.Range(1, strings.Count - 1).Select(i => i + " : " + strings[i]), File.ReadAllLines(file));
+
+            // Without -o the constants go to the console and the input file stays as it was.
+            var before = File.ReadAllBytes(_input);
+            Run("-cpr", _input);
+            Assert.Equal(before, File.ReadAllBytes(_input));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Linq;
 using SwfLibrary.Abc;
 using SwfLibrary.Types;
 using SwfPostprocessor.CydaTo.Assembler;
+using SwfPostprocessor.CydaTo.cfg;
 using SwfPostprocessor.CydaTo.Disassembler;
 using SwfPostprocessor.CydaTo.InstructionList;
 using SwfPostprocessor.CydaTo.Modifier;
@@ -131,6 +132,25 @@ namespace SwfPostprocessor.Tests
             Assert.Equal(new[] { code["from"], code["return"], code["target"] },
                 new[] { exception.From, exception.To, exception.Target }.Select(offset => (int)offset));
             Assert.Equal(2u, restBody.LocalCount.Value);
+        }
+
+        /// <summary>
+        /// A conditional branch to the label right after it: the entry block ends at the branch,
+        /// and the label starts the next block.
+        /// </summary>
+        [Fact]
+        public void ControlFlowGraphEndsABlockAtALabelAfterAConditionalBranch()
+        {
+            Program.InitUtils();
+            var builder = new AbcBuilder();
+            var code = new CodeWriter().Emit(Op.PushTrue).Branch(Op.IfTrue, "next").Mark("next")
+                .PushByte(1).PushByte(2).Emit(Op.Pop).Emit(Op.Pop).Emit(Op.ReturnVoid);
+            var body = builder.Body(builder.Method(), code.ToArray());
+
+            var cfg = new ControlFlowGraph(new MethodBodyDisassembler().Disassemble(body, builder.Abc));
+
+            Assert.Equal(2, cfg.EntryBlock.Length);
+            Assert.All(cfg.EntryBlock.Succs, next => Assert.Equal(2, next.StartIndex));
         }
     }
 }

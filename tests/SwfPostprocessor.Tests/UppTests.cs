@@ -63,6 +63,8 @@ namespace SwfPostprocessor.Tests
         private byte[] MarkerCode()
         {
             var code = new CodeWriter().Emit(Op.GetLocal0).Emit(Op.PushScope);
+            // A marker before the register markers keeps its own call; the begin call is not its.
+            Marker(code, "UDebugToken", true, "first");
             Marker(code, "beginIRegs", 0, false, false, None);
             code.PushByte(0).Emit(Op.SetLocal, 4);
             Marker(code, "endIRegs", 0, false, false, None);

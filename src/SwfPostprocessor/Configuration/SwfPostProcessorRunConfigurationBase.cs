@@ -84,8 +84,8 @@ namespace SwfPostprocessor.Configuration {
             }
                         
             // The whole file is parsed before the stream is closed, so the same path can then be
-            // opened for output.
-            var fsin = File.Open(PathSwf, FileMode.Open, FileAccess.Read);
+            // opened for output; a read that throws still closes it.
+            using var fsin = File.Open(PathSwf, FileMode.Open, FileAccess.Read);
             format.Read(fsin);
             fsin.Close();
             fsin.Dispose();
@@ -265,7 +265,12 @@ namespace SwfPostprocessor.Configuration {
         {
             PrintStart("ConstantPrinter");
             var swf = OpenSwfFormat();
-            // Without -o this opens the input path for writing and truncates the input file.
+            // Without -o the constants go to the console, so the input file is never opened for
+            // writing.
+            if (string.Empty == PathOutput) {
+                new StringConstantPrinter(swf, Console.OpenStandardOutput());
+                return;
+            }
             var fileoutput = GetFileOutput();
             new StringConstantPrinter(swf, fileoutput);
             CloseFileOutput(fileoutput);

@@ -147,9 +147,9 @@ namespace SwfPostprocessor.CydaTo.Analyzer
 				if (instruction is Avm2Command)
 				{
 					var avm2Instruction = instruction as Avm2Command;
-					// The branch check uses the depth before this instruction's own delta is
-					// applied, so a jump target inherits the depth at the jump.
-					loop = CheckForBranch(avm2Instruction, currentStackSize, i);
+					// The branch check uses the depth after this instruction's own delta, so a jump
+					// target inherits the depth left once a conditional jump pops its operands.
+					loop = CheckForBranch(avm2Instruction, currentStackSize + avm2Instruction.GetStackDelta(), i);
 
 					currentStackSize += avm2Instruction.GetStackDelta();
 				}
@@ -239,6 +239,7 @@ namespace SwfPostprocessor.CydaTo.Analyzer
 					return true; //should not be called.
 				case Op.ReturnValue:
 				case Op.ReturnVoid:
+				case Op.Throw:
 					return false;
 				default:
 					return true;

@@ -55,9 +55,11 @@ namespace SwfPostprocessor.CydaTo.Assembler
 			{
 				var br = _replaceList[i];
 				var label = br.Label;
-				// Unresolved placeholders keep the zero offset written earlier.
+				// Unresolved placeholders keep the zero offset written earlier and are reported as
+				// warnings.
 				if (!label.Referenced || !label.HasAddress)
 				{
+					HasWarnings = true;
 					Console.WriteLine("Warning: Label {0} has never been defined or used ...",
 									  label.Identifier);
 				}

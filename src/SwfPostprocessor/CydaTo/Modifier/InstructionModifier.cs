@@ -77,9 +77,9 @@ namespace SwfPostprocessor.CydaTo.Modifier
 		protected string ResolveNameSpaceName(Abc46 abc, MultinameInfo mni)
 		{
 			var mniKind = mni.Kind;
-			// Only these multiname kinds read Data[0] as a namespace index here; every other kind
-			// yields an empty string.
-			if (mniKind != (byte)MultinameInfo.Kinds.MultinameL && mniKind != (byte)MultinameInfo.Kinds.MultinameLA && mniKind != (byte)MultinameInfo.Kinds.QName && mniKind != (byte)MultinameInfo.Kinds.QNameA)
+			// Only the QName kinds hold a namespace index in Data[0]; every other kind, as the
+			// late-bound ones whose Data[0] is a namespace set, yields an empty string.
+			if (mniKind != (byte)MultinameInfo.Kinds.QName && mniKind != (byte)MultinameInfo.Kinds.QNameA)
 			{
 				return string.Empty;
 			}

@@ -127,6 +127,9 @@ namespace SwfPostprocessor.CydaTo.cfg
         /// </summary>
         private void ProcessBlock(BasicBlock block, int depth)
         {
+            // A block queued twice before its walk is walked once.
+            if (_processedBlockList.Contains(block))
+                return;
             _processedBlockList.Add(block);
 
             Stack<int> stack = new Stack<int>();
@@ -136,9 +139,9 @@ namespace SwfPostprocessor.CydaTo.cfg
             while (stack.Count > 0)
             {
                 int cursor = stack.Pop();
-                // Starts one past the cursor so a label at the block's own start does not end the
-                // block at once.
-                int labelOpIndex = FindNextLabelOpIndex(cursor + 1);
+                // Starts one past the block's own start so a label there does not end the block at
+                // once; a label right after a conditional branch does end it.
+                int labelOpIndex = FindNextLabelOpIndex(Math.Max(cursor, block.StartIndex + 1));
 
                 int branchInstructionIndex = FindNextBranchInstructionFor(cursor);
 
@@ -212,8 +215,8 @@ namespace SwfPostprocessor.CydaTo.cfg
                 IEnumerable<int> destinations = GetBranchDestinationIndices(branchInstructionIndex);
                 if (destinations == null)
                 {
-                    MethodBodyUtil.GetMethodBodyName(_dmb);
-                    Console.WriteLine("CFG : no destinations for conditional branch");
+                    Console.WriteLine("CFG : no destinations for conditional branch in {0}",
+                                      MethodBodyUtil.GetMethodBodyName(_dmb));
                     return;
                 }
 

@@ -68,11 +68,11 @@ namespace SwfPostprocessor.CydaTo.Modifier.Upp
 					var callString = NameUtil.ResolveMultiname(abc, (U30) ((Avm2Command) instructions[callCommandIndex]).Parameters[0]);
 					offset = callCommandIndex + 1;
 
-					// Calls the register modifier does not want are skipped and the scan continues
-					// after them.
+					// Register markers take no arguments, so the first call is the marker's own; one the
+					// register modifier does not want belongs to another marker and ends the scan.
 					if (!RegModifier.CheckWantCall(callString))
 					{
-						continue;
+						break;
 					}
 
 					// check if calls contains correct call and try to modify
