@@ -147,11 +147,11 @@ namespace SwfPostprocessor.CydaTo.Analyzer
 				if (instruction is Avm2Command)
 				{
 					var avm2Instruction = instruction as Avm2Command;
+					currentStackSize += avm2Instruction.GetStackDelta();
+
 					// The branch check uses the depth after this instruction's own delta, so a jump
 					// target inherits the depth left once a conditional jump pops its operands.
-					loop = CheckForBranch(avm2Instruction, currentStackSize + avm2Instruction.GetStackDelta(), i);
-
-					currentStackSize += avm2Instruction.GetStackDelta();
+					loop = CheckForBranch(avm2Instruction, currentStackSize, i);
 				}
 				else if (instruction is LookupSwitchMarkerItem)
 				{
