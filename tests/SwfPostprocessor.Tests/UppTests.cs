@@ -159,7 +159,7 @@ namespace SwfPostprocessor.Tests
             Assert.Equal(4u, body.MaxScopeDepth.Value);
             Assert.InRange(body.MaxStack.Value, 3u, 8u);
             Assert.Equal("FWS", Encoding.ASCII.GetString(output, 0, 3));
-            var binary = swf.Tags.Single(tag => tag.Header.Type == 87);
+            var binary = swf.Tags.Single(tag => tag.Header.Type == SwfFormat.TagDefineBinaryData);
             Assert.Equal(_payload, ((DefineBinaryData)binary.Body).Data);
             Assert.Equal(_payload.Length + 6, binary.Header.Length);
         }

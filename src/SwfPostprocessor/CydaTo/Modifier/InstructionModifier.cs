@@ -89,8 +89,7 @@ namespace SwfPostprocessor.CydaTo.Modifier
 		}
 
 		/// <summary>
-		/// Matches raw opcodes 0x4F and 0x46 rather than enum values; returns -1 when no call
-		/// follows startIndex.
+		/// Returns -1 when no call follows startIndex.
 		/// </summary>
 		protected static int FindNextCallPropOrCallPropVoid(List<InstructionListItem> instructions, int startIndex)
 		{
@@ -102,7 +101,7 @@ namespace SwfPostprocessor.CydaTo.Modifier
 				{
 					continue;
 				}
-				if (nextCommand.OpCode == 0x4F || nextCommand.OpCode == 0x46)
+				if (nextCommand.OpCodeAsEnum == Op.CallPropertyVoid || nextCommand.OpCodeAsEnum == Op.CallProperty)
 				{
 					return i;
 				}

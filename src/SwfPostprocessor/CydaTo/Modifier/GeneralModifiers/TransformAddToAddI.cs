@@ -36,7 +36,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.GeneralModifiers
 					{
 						// The push of 1 is dropped and the add becomes an increment of the
 						// remaining operand.
-						instructions[index] = Translator.ToCommand(0xC0); // increment_i
+						instructions[index] = Translator.ToCommand((byte)Op.IncrementInt);
 						if (prevIsPushByteOne)
 						{
 							instructions[index - 1] = GlobalNop;
@@ -46,7 +46,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.GeneralModifiers
 						return true;
 					}
 					// Neither operand is 1, so a plain integer add replaces the add.
-					instructions[index] = Translator.ToCommand(0xC5);
+					instructions[index] = Translator.ToCommand((byte)Op.AddInt);
 					return true;
 				}
 			}

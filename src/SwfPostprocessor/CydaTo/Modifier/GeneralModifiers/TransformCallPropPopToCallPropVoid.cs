@@ -19,7 +19,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.GeneralModifiers
 				if (next != null)
 				{
 					var callprop = command;
-					var callpropvoid = Translator.ToCommand(0x4F);
+					var callpropvoid = Translator.ToCommand((byte)Op.CallPropertyVoid);
 					foreach (var parameter in callprop.Parameters)
 					{
 						callpropvoid.Parameters.Add(parameter);

@@ -18,7 +18,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.GeneralModifiers
 				var getProperty = GetCommandAtIndexAsOp(instructions, index + 1, Op.GetProperty);
 				if (getProperty != null)
 				{
-					var lex = Translator.ToCommand(0x60);
+					var lex = Translator.ToCommand((byte)Op.GetLex);
 					lex.Parameters.Add(getProperty.Parameters[0]);
 
 					instructions[index] = lex;
@@ -49,7 +49,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.GeneralModifiers
 					if (secondLook != null && secondLook.OpCodeAsEnum == Op.CallProperty)
 					{
 						instructions[index] = GlobalNop;
-						instructions[index + 2] = Translator.ToCommand(0x74);
+						instructions[index + 2] = Translator.ToCommand((byte)Op.ConvertToUInt);
 					}
 				}
 			}

@@ -144,43 +144,43 @@ namespace SwfPostprocessor.CydaTo.Modifier.UppModifiers {
 			Avm2Command opToUse = null;
 			switch (multiname) {
 				case PublicWritefloat:
-					opToUse = Translator.ToCommand(61);
+					opToUse = Translator.ToCommand((byte)Op.Sf32);
 					break;
 				case PublicWriteint:
-					opToUse = Translator.ToCommand(60);
+					opToUse = Translator.ToCommand((byte)Op.Si32);
 					break;
 				case PublicWriteshort:
-					opToUse = Translator.ToCommand(59);
+					opToUse = Translator.ToCommand((byte)Op.Si16);
 					break;
 				case PublicWritebyte:
-					opToUse = Translator.ToCommand(58);
+					opToUse = Translator.ToCommand((byte)Op.Si8);
 					break;
 				case PublicWritedouble:
-					opToUse = Translator.ToCommand(62);
+					opToUse = Translator.ToCommand((byte)Op.Sf64);
 					break;
 				case PublicReadint:
-					opToUse = Translator.ToCommand(55);
+					opToUse = Translator.ToCommand((byte)Op.Li32);
 					break;
 				case PublicReadunsignedbyte:
-					opToUse = Translator.ToCommand(53);
+					opToUse = Translator.ToCommand((byte)Op.Li8);
 					break;
 				case PublicReadunsignedshort:
-					opToUse = Translator.ToCommand(54);
+					opToUse = Translator.ToCommand((byte)Op.Li16);
 					break;
 				case PublicReadfloat:
-					opToUse = Translator.ToCommand(56);
+					opToUse = Translator.ToCommand((byte)Op.Lf32);
 					break;
 				case PublicReaddouble:
-					opToUse = Translator.ToCommand(57);
+					opToUse = Translator.ToCommand((byte)Op.Lf64);
 					break;
 				case PublicSignExtend8:
-					opToUse = Translator.ToCommand(81);
+					opToUse = Translator.ToCommand((byte)Op.Sxi8);
 					break;
 				case PublicSignExtend16:
-					opToUse = Translator.ToCommand(82);
+					opToUse = Translator.ToCommand((byte)Op.Sxi16);
 					break;
 				case PublicSignExtend1:
-					opToUse = Translator.ToCommand(80);
+					opToUse = Translator.ToCommand((byte)Op.Sxi1);
 					break;
 				case PublicSelect:
 					return null;

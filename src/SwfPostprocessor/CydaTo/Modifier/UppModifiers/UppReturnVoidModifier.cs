@@ -18,7 +18,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.UppModifiers {
 		public override bool Modify(Avm2Command command, Avm2Command callCommand, int index, int callCommandIndex, bool isDebug, Abc46 abc, List<InstructionListItem> instructions, Dictionary<string, Label> labels) {
 			// A nop is used instead when the instruction after the marker already is returnvoid,
 			// so no second return is emitted.
-			InstructionListItem opToUse = Translator.ToCommand(71);
+			InstructionListItem opToUse = Translator.ToCommand((byte)Op.ReturnVoid);
 
 			if (isDebug) {
 				// Debug setup takes four slots, so the next instruction is at index + 4. Release
