@@ -65,7 +65,7 @@ namespace SwfPostprocessor.Tests
             builder.Class("Main", InstanceInfo.FLAG_sealed | InstanceInfo.FLAG_protectedNs, Tuple.Create("run", run));
             var instance = abc.Instances[0];
             instance.ProtectedNs = (U30)1u;
-            instance.Interfaceses.Add((U30)(uint)builder.QName("", "IRun"));
+            instance.Interfaces.Add((U30)(uint)builder.QName("", "IRun"));
             instance.Traits.Add(AbcBuilder.Trait(builder.QName("", "count"), TraitInfo.KindConst | TraitInfo.AttrMetadata,
                 new TraitSlot { SlotId = (U30)1u, TypeName = (U30)(uint)builder.QName("", "int"), VIndex = (U30)1u, VKind = 0x03 }));
             instance.Traits[1].Metadata.Add((U30)0u);

@@ -17,7 +17,7 @@ namespace SwfLibrary.Abc
         public U30 SuperName;
         public byte Flags;
         public U30 ProtectedNs;
-        public List<U30> Interfaceses = new List<U30>();
+        public List<U30> Interfaces = new List<U30>();
         public U30 IInit;
 
         public List<TraitInfo> Traits { get; set; }
@@ -36,7 +36,7 @@ namespace SwfLibrary.Abc
             {
                 ProtectedNs = Primitives.ReadU30(input);
             }
-            Interfaceses = AbcItems.ReadU30s(input, (int) Primitives.ReadU32(input));
+            Interfaces = AbcItems.ReadU30s(input, (int) Primitives.ReadU32(input));
             IInit = Primitives.ReadU30(input);
             Traits = AbcItems.ReadCounted<TraitInfo>(input);
         }
@@ -50,8 +50,8 @@ namespace SwfLibrary.Abc
             {
                 Primitives.WriteU30(output, ProtectedNs);
             }
-            Primitives.WriteU30(output, (uint) Interfaceses.Count);
-            AbcItems.WriteU30s(output, Interfaceses);
+            Primitives.WriteU30(output, (uint) Interfaces.Count);
+            AbcItems.WriteU30s(output, Interfaces);
             Primitives.WriteU30(output, IInit);
             AbcItems.WriteCounted(output, Traits);
         }

@@ -132,9 +132,9 @@ namespace SwfPostprocessor.Configuration {
             fileOutput.Dispose();
         }
 
-        protected void PrintStart(string constantprinter)
+        protected void PrintStart(string name)
         {
-            Console.WriteLine("Starting : {0}", constantprinter);
+            Console.WriteLine("Starting : {0}", name);
         }
     }
 
@@ -153,16 +153,16 @@ namespace SwfPostprocessor.Configuration {
         {
             PrintStart("Dasm");
             var swf = OpenSwfFormat();
-            var disasembler = new DisassemblerAs3C();
-            disasembler.Parse(swf, ClassDef, EmitBodyInfo, EmitAddressInfo);
+            var disassembler = new DisassemblerAs3C();
+            disassembler.Parse(swf, ClassDef, EmitBodyInfo, EmitAddressInfo);
 
             // Output goes to the console only when no output path was given; otherwise it is
             // written to the file.
             if (string.Empty == PathOutput) {
-                disasembler.EmitToConsole();
+                disassembler.EmitToConsole();
             } else {
                 var fileOutput = GetFileOutput();        
-                disasembler.EmitToStream(fileOutput);
+                disassembler.EmitToStream(fileOutput);
                 CloseFileOutput(fileOutput);
             }
         }

@@ -40,12 +40,12 @@ namespace SwfPostprocessor.UnityPrintDisassembler
         private static string DisassembleDoAbcs(SwfFormat swfFormat)
         {
             _depth++;
-            string d = GetIndentForLineDepth(_depth);
+            string indent = GetIndentForLineDepth(_depth);
             StringBuilder text = new StringBuilder();
-            text.AppendFormat("{0} AbcTags [\n", d);
+            text.AppendFormat("{0} AbcTags [\n", indent);
             // Each Abc block is rendered in turn; while rendering, its class declarations are also
             // printed straight to the console.
-            foreach (var abcItem in swfFormat.GetAbcs().Select(doAbcTag => DissassembleAbc(doAbcTag.Abc)))
+            foreach (var abcItem in swfFormat.GetAbcs().Select(doAbcTag => DisassembleAbc(doAbcTag.Abc)))
             {
                 text.AppendFormat("{0}", abcItem);
             }
@@ -53,7 +53,7 @@ namespace SwfPostprocessor.UnityPrintDisassembler
             return text.ToString();
         }
 
-        private static string DissassembleAbc(Abc46 abc)
+        private static string DisassembleAbc(Abc46 abc)
         {
             // Printing happens as a side effect before the pretty string is built, so class lines
             // appear ahead of the returned text.
@@ -141,12 +141,12 @@ namespace SwfPostprocessor.UnityPrintDisassembler
 
         private static string GetClassDefinitionInterfaces(InstanceInfo instanceInfo, string classDefinition, Abc46 abc)
         {
-            if (instanceInfo.Interfaceses.Count > 0)
+            if (instanceInfo.Interfaces.Count > 0)
             {
                 classDefinition += "implements ";
-                for (int i = instanceInfo.Interfaceses.Count, j = 0; j < i; j++)
+                for (int i = instanceInfo.Interfaces.Count, j = 0; j < i; j++)
                 {
-                    classDefinition += NameUtil.ResolveMultiname(abc, instanceInfo.Interfaceses[j]);
+                    classDefinition += NameUtil.ResolveMultiname(abc, instanceInfo.Interfaces[j]);
                     // A separator goes between names only, never after the last one.
                     if (j != i - 1)
                     {

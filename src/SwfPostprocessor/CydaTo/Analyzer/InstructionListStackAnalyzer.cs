@@ -99,7 +99,7 @@ namespace SwfPostprocessor.CydaTo.Analyzer
 								break;
 							case AsExceptionInfoMarkerType.Target:
 								targetFound = true;
-								targetIndex = i;;
+								targetIndex = i;
 								break;
 						}
 
@@ -246,9 +246,9 @@ namespace SwfPostprocessor.CydaTo.Analyzer
 			}
 		}
 
-		private void HandleLookupSwitchJump(string lid, int index, int stack)
+		private void HandleLookupSwitchJump(string labelId, int index, int stack)
 		{
-			CreateBranch(lid, stack);
+			CreateBranch(labelId, stack);
 		}
 
 		private void HandleConditionalJump(Avm2Command command, int index, int stack)
@@ -295,8 +295,8 @@ namespace SwfPostprocessor.CydaTo.Analyzer
 			{
 				if (!(instructions[i] is Label)) continue;
 
-				var insAsmLabel = instructions[i] as Label;
-				items.Add(insAsmLabel.Identifier, i);
+				var label = instructions[i] as Label;
+				items.Add(label.Identifier, i);
 			}
 
 			return items;

@@ -14,14 +14,14 @@ namespace SwfPostprocessor.CydaTo.Assembler
 	/// </summary>
 	public class ByteCodeAssembler
 	{
-		private readonly List<LookupSwitchMarkerItem> _lookswitchlist;
+		private readonly List<LookupSwitchMarkerItem> _lookupSwitchList;
 		private readonly List<ReplaceInformation> _replaceList;
 
 		public bool HasWarnings;
 
 		public ByteCodeAssembler()
 		{
-			_lookswitchlist = new List<LookupSwitchMarkerItem>();
+			_lookupSwitchList = new List<LookupSwitchMarkerItem>();
 			_replaceList = new List<ReplaceInformation>();
 		}
 
@@ -29,7 +29,7 @@ namespace SwfPostprocessor.CydaTo.Assembler
 		{
 			var buffer = new MemoryStream();
 			var writer = new BinaryWriter(buffer);
-			_lookswitchlist.Clear();
+			_lookupSwitchList.Clear();
 			_replaceList.Clear();
 			
 			HasWarnings = false;
@@ -73,10 +73,10 @@ namespace SwfPostprocessor.CydaTo.Assembler
 				}
 			}
 
-			listCount = _lookswitchlist.Count;
+			listCount = _lookupSwitchList.Count;
 			for (var i = 0; i < listCount; i++)
 			{
-				var lsmi = _lookswitchlist[i];
+				var lsmi = _lookupSwitchList[i];
 				var deflabel = labels[lsmi.DefaultLabelId];
 
 				//distance to case default;
@@ -131,7 +131,7 @@ namespace SwfPostprocessor.CydaTo.Assembler
 			output.Write(lookupSwitchMarkerItem.Command.OpCode);
 			lookupSwitchMarkerItem.Command.WriteParameters(output);
 
-			_lookswitchlist.Add(lookupSwitchMarkerItem);
+			_lookupSwitchList.Add(lookupSwitchMarkerItem);
 		}
 
 		private static void WriteLabel(Stream buffer, BinaryWriter output, Label label)

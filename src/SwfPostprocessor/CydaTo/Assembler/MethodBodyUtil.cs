@@ -41,10 +41,10 @@ namespace SwfPostprocessor.CydaTo.Assembler
 		}
 		
 		/// <summary>
-		/// Returns the class-qualified name built up in str, or null when the method index is not
-		/// found below this object.
+		/// Returns the class-qualified name built up in prefix, or null when the method index is
+		/// not found below this object.
 		/// </summary>
-		private static string RecurseTraits(IHasTraits traitsObject, Abc46 abc, uint value, string str)
+		private static string RecurseTraits(IHasTraits traitsObject, Abc46 abc, uint methodIndex, string prefix)
 		{
 			foreach (var t in traitsObject.Traits)
 			{
@@ -56,29 +56,29 @@ namespace SwfPostprocessor.CydaTo.Assembler
 					var instanceInfo = abc.Instances[(int)body.ClassI];
 					// The class name is prefixed for this class only, so a later class does not carry
 					// the earlier class names.
-					var name = str + NameUtil.ResolveMultiname(abc, (int)instanceInfo.Name);
+					var name = prefix + NameUtil.ResolveMultiname(abc, (int)instanceInfo.Name);
 					{
 						uint method = classInfo.CInit.Value;
-						if (method == value)
+						if (method == methodIndex)
 						{
 							return name + "cinit";
 						}					
 					}												
 					{
 						uint method = instanceInfo.IInit.Value;
-						if (method == value)
+						if (method == methodIndex)
 						{
 							return name + "iinit";
 						}					
 					}
 					
-					var classTrait = RecurseTraits(classInfo, abc, value, name);
+					var classTrait = RecurseTraits(classInfo, abc, methodIndex, name);
 					if (classTrait != null)
 					{
 						// The nested result already starts with the class name.
 						return classTrait;
 					}
-					var instanceTrait = RecurseTraits(instanceInfo, abc, value, name);
+					var instanceTrait = RecurseTraits(instanceInfo, abc, methodIndex, name);
 					if (instanceTrait != null)
 					{
 						return instanceTrait;
@@ -90,9 +90,9 @@ namespace SwfPostprocessor.CydaTo.Assembler
 				{
 					var body = (TraitMethod) t.Body;
 					uint method = body.Method.Value;
-					if (method == value)
+					if (method == methodIndex)
 					{
-						return str + NameUtil.ResolveMultiname(abc, (int) t.Name);
+						return prefix + NameUtil.ResolveMultiname(abc, (int) t.Name);
 					}
 				}
 			}

@@ -87,7 +87,7 @@ namespace SwfPostprocessor.CydaTo.Util
         /// check. Every failure is printed, so the loop does not stop at the first one. Returns
         /// true when there are no markers at all.
         /// </summary>
-        public bool CheckIfAllMarkersWhereHit()
+        public bool CheckIfAllMarkersWereHit()
         {
             bool hadError = false;
             foreach (AsExceptionMarker marker in Markers.SelectMany(markerSet => markerSet.Value))

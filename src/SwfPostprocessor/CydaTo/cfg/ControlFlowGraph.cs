@@ -184,15 +184,15 @@ namespace SwfPostprocessor.CydaTo.cfg
                     var avm2Command = _list[branchInstructionIndex] as Avm2Command;
                     if (avm2Command != null)
                     {
-                        var labelIndex = (string)avm2Command.Parameters[0];
+                        var labelId = (string)avm2Command.Parameters[0];
                         // Throws if the jump's label is not in the map; jump parameters hold label
                         // ids after disassembly.
-                        int destinationIndex = _labelIndices[labelIndex];
-                        BasicBlock neighborBlock3 = GetBlockAt(destinationIndex);
-                        neighborBlock3.Preds.Add(block);
-                        block.Succs.Add(neighborBlock3);
-                        if (!_processedBlockList.Contains(neighborBlock3))
-                            _queue.Push(neighborBlock3);
+                        int destinationIndex = _labelIndices[labelId];
+                        BasicBlock neighborBlock = GetBlockAt(destinationIndex);
+                        neighborBlock.Preds.Add(block);
+                        block.Succs.Add(neighborBlock);
+                        if (!_processedBlockList.Contains(neighborBlock))
+                            _queue.Push(neighborBlock);
                     }
                     return;
                 }
@@ -363,11 +363,11 @@ namespace SwfPostprocessor.CydaTo.cfg
                 if (!(_list[j] is AsExceptionMarkerItem))
                     continue;
 
-                var se = _list[j] as AsExceptionMarkerItem;
-                if (se == null)
+                var markerItem = _list[j] as AsExceptionMarkerItem;
+                if (markerItem == null)
                     continue;
 
-                foreach (AsExceptionMarker marker in se.Markers)
+                foreach (AsExceptionMarker marker in markerItem.Markers)
                 {
                     if (marker.Type != AsExceptionInfoMarkerType.Target)
                         continue;
@@ -408,12 +408,12 @@ namespace SwfPostprocessor.CydaTo.cfg
             {
                 if (_list[i] is AsExceptionMarkerItem)
                 {
-                    AsExceptionMarkerItem marker = _list[i] as AsExceptionMarkerItem;
+                    AsExceptionMarkerItem markerItem = _list[i] as AsExceptionMarkerItem;
 
 
-                    if (marker != null)
+                    if (markerItem != null)
                     {
-                        if (marker.Markers.Any(marker1 => marker1.Type == AsExceptionInfoMarkerType.To))
+                        if (markerItem.Markers.Any(marker => marker.Type == AsExceptionInfoMarkerType.To))
                         {
                             //Use it only if its a start marker
                             return i;

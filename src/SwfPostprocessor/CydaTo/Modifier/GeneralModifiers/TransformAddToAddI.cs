@@ -26,12 +26,12 @@ namespace SwfPostprocessor.CydaTo.Modifier.GeneralModifiers
 				// Looks at index-1 and index-2 as the two operands; each must push exactly one
 				// value.
 				var prevCommand = FindAddStack(index, instructions, abc);
-				var prevPrevComamnd = FindAddStack(index - 1, instructions, abc);
+				var prevPrevCommand = FindAddStack(index - 1, instructions, abc);
 
-				if (prevCommand != null && prevPrevComamnd != null)
+				if (prevCommand != null && prevPrevCommand != null)
 				{
 					var prevIsPushByteOne = OpIsPushByteOne(prevCommand);
-					var prevPrevIsPushByteOne = OpIsPushByteOne(prevPrevComamnd);
+					var prevPrevIsPushByteOne = OpIsPushByteOne(prevPrevCommand);
 					if (prevIsPushByteOne || prevPrevIsPushByteOne)
 					{
 						// The push of 1 is dropped and the add becomes an increment of the

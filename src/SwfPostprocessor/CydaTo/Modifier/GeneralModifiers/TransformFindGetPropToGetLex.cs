@@ -34,7 +34,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.GeneralModifiers
 	/// Replaces the marker lookup with a no-op and the call two slots later with a uint conversion;
 	/// it always returns false, so it never reports a change.
 	/// </summary>
-	public class Transformtouint : InstructionModifier
+	public class TransformToUInt : InstructionModifier
 	{
 		public override bool CheckAndModify(Abc46 abc, Avm2Command command, List<InstructionListItem> instructions, int index, Dictionary<string, Label> labels)
 		{

@@ -27,7 +27,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.Upp
 		{
 			_regPass = new UppRegInstructionModifierPass(this); 
 			_mopsWorkAroundPass = new UppRemoveMopsWorkaroundPass(this);
-			_mainPass = new UppMainCombinedInstructionModifierPass(this, _removeMopsWorkaround, _mopsWorkAroundPass.Urmwm);
+			_mainPass = new UppMainCombinedInstructionModifierPass(this, _removeMopsWorkaround, _mopsWorkAroundPass.WorkaroundModifier);
 
 			TransformAddToAddI transformAddToAddI = new TransformAddToAddI();
 			// The add-to-integer rule shares the register pass's type array, so it sees the types
@@ -36,7 +36,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.Upp
 			
 			InstructionModifier[] postModifiers = new InstructionModifier[]
 			{
-				new Transformtouint(),
+				new TransformToUInt(),
 				new TransformFindGetPropToGetLex(), 
 				new EraseConversionAfterMops(),
 				new ErasePushDoubleAfterConvertDouble(),

@@ -19,11 +19,11 @@ namespace SwfPostprocessor.CydaTo.Modifier.Upp
 	{
 		public bool IsDebug;
 
-		public UppMainCombinedInstructionModifierPass(DisassemblyModifier dm, bool removeMopsWorkaround, UppRemoveMopsWorkaroundModifier urmwm) : base(dm)
+		public UppMainCombinedInstructionModifierPass(DisassemblyModifier dm, bool removeMopsWorkaround, UppRemoveMopsWorkaroundModifier workaroundModifier) : base(dm)
 		{
 			InstructionModifier[] mainModifiers = new InstructionModifier[]
 			{
-				new UppMemoryModifier(removeMopsWorkaround, urmwm), 
+				new UppMemoryModifier(removeMopsWorkaround, workaroundModifier), 
 				new UppLabelModifier(), 
 				new UppJumpModifier(),
 				new UppIfTrueModifier(),  

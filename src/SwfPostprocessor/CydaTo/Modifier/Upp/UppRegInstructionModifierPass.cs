@@ -23,10 +23,10 @@ namespace SwfPostprocessor.CydaTo.Modifier.Upp
 
 		public UppRegInstructionModifierPass(DisassemblyModifier dm) : base(dm)
 		{
-			init();
+			Init();
 		}
 
-		private void init()
+		private void Init()
 		{
 			RegModifier = new UppRegsModifier();
 		}

@@ -14,7 +14,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.Upp
 	/// </summary>
 	public class UppRemoveMopsWorkaroundPass : InstructionModifierPass
 	{
-		public UppRemoveMopsWorkaroundModifier Urmwm = new UppRemoveMopsWorkaroundModifier();
+		public UppRemoveMopsWorkaroundModifier WorkaroundModifier = new UppRemoveMopsWorkaroundModifier();
 
 		public UppRemoveMopsWorkaroundPass(DisassemblyModifier dm) : base(dm)
 		{
@@ -22,7 +22,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.Upp
 
 		public override void SetDmb(DisassembledMethodBody dmb)
 		{
-			Urmwm.Reset();
+			WorkaroundModifier.Reset();
 		}
 
 		/// <summary>
@@ -46,14 +46,14 @@ namespace SwfPostprocessor.CydaTo.Modifier.Upp
 				}
 
 				var callString = NameUtil.ResolveMultiname(abc, (U30)((Avm2Command)instructions[callCommandIndex]).Parameters[0]);
-				if (!Urmwm.CheckWantCall(callString))
+				if (!WorkaroundModifier.CheckWantCall(callString))
 				{
 					continue;
 				}
 
 				var isDebug = UppModifierPassUtil.CommandIsDebug(instruction, instructions, i);
-				Urmwm.Modify(instruction, instructions[callCommandIndex] as Avm2Command, i, callCommandIndex, isDebug, abc, instructions, labels);
-				if (Urmwm.CanEarlyOut())
+				WorkaroundModifier.Modify(instruction, instructions[callCommandIndex] as Avm2Command, i, callCommandIndex, isDebug, abc, instructions, labels);
+				if (WorkaroundModifier.CanEarlyOut())
 				{
 					return true;
 				}

@@ -13,11 +13,11 @@ namespace SwfPostprocessor.CydaTo.Modifier.UppModifiers {
 	public class UppMemoryModifier : UppInstructionModifier {
 		readonly bool _removeMopsWorkAround;
 
-		readonly UppRemoveMopsWorkaroundModifier _urmwm;
+		readonly UppRemoveMopsWorkaroundModifier _workaroundModifier;
 
-		public UppMemoryModifier(bool removeMopsWorkaround, UppRemoveMopsWorkaroundModifier urmwm) {
+		public UppMemoryModifier(bool removeMopsWorkaround, UppRemoveMopsWorkaroundModifier workaroundModifier) {
 			_removeMopsWorkAround = removeMopsWorkaround;
-			_urmwm = urmwm;
+			_workaroundModifier = workaroundModifier;
 		}
 
 		const string PublicWriteint = "public::writeInt";
@@ -105,12 +105,12 @@ namespace SwfPostprocessor.CydaTo.Modifier.UppModifiers {
 		/// </summary>
 		void RemoveMopsWorkAroundLocalAdd(List<InstructionListItem> instructions, int begin, int end) {
 			// Does nothing unless the IdentifyZero call was seen and its local was captured.
-			if (!_urmwm.HasFoundZeroReg) return;
+			if (!_workaroundModifier.HasFoundZeroReg) return;
 			for (int i = begin; i <= end; i++) {
 				Avm2Command c = instructions[i] as Avm2Command;
 				if (c == null) continue;
 				if (!c.IsGetLocal()) continue;
-				if (c.GetLocal() != _urmwm.ZeroLocal) continue;
+				if (c.GetLocal() != _workaroundModifier.ZeroLocal) continue;
 				Avm2Command next = instructions[i + 1] as Avm2Command;
 				if (next == null) continue;
 				if (next.OpCodeAsEnum != Op.Add) continue;
