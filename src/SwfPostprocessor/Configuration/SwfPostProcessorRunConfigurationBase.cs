@@ -209,7 +209,7 @@ namespace SwfPostprocessor.Configuration {
             PrintStart("VerifyBinary");
             var swf = OpenSwfFormat();
             // The printer does its work when constructed, so nothing further is called on it.
-            var debinary = new DefineBinaryTagPrinter(swf);
+            new DefineBinaryTagPrinter(swf);
         }
     }
 

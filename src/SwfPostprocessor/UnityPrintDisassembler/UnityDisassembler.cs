@@ -110,7 +110,7 @@ namespace SwfPostprocessor.UnityPrintDisassembler
 
             // Yields for example "final class Foo extends Bar ", keeping the trailing space before
             // any implements list.
-            classDefinition += NameUtil.ResolveMultiname(abc, (int)instanceInfo.Name) + " extends " + NameUtil.ResolveMultiname(abc, (int)instanceInfo.SuperName) + " ";
+            classDefinition += NameUtil.ResolveMultiname(abc, instanceInfo.Name) + " extends " + NameUtil.ResolveMultiname(abc, instanceInfo.SuperName) + " ";
 
             classDefinition = GetClassDefinitionInterfaces(instanceInfo, classDefinition, abc);
 

@@ -68,7 +68,7 @@ namespace SwfPostprocessor.CydaTo.Assembler
 					// Branch offsets are relative to the end of the 3-byte S24 operand. For
 					// example, a placeholder at 10 with a label at 40 gives 40 - 13 = 27.
 					var distance = (int)(label.Address - (br.Address + 3));
-					buffer.Seek((long)br.Address, SeekOrigin.Begin);
+					buffer.Seek(br.Address, SeekOrigin.Begin);
 					Primitives.WriteS24(output, distance);
 				}
 			}

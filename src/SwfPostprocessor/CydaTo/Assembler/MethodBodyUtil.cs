@@ -56,7 +56,7 @@ namespace SwfPostprocessor.CydaTo.Assembler
 					var instanceInfo = abc.Instances[(int)body.ClassI];
 					// The class name is prefixed for this class only, so a later class does not carry
 					// the earlier class names.
-					var name = prefix + NameUtil.ResolveMultiname(abc, (int)instanceInfo.Name);
+					var name = prefix + NameUtil.ResolveMultiname(abc, instanceInfo.Name);
 					{
 						uint method = classInfo.CInit.Value;
 						if (method == methodIndex)
@@ -92,7 +92,7 @@ namespace SwfPostprocessor.CydaTo.Assembler
 					uint method = body.Method.Value;
 					if (method == methodIndex)
 					{
-						return prefix + NameUtil.ResolveMultiname(abc, (int) t.Name);
+						return prefix + NameUtil.ResolveMultiname(abc, t.Name);
 					}
 				}
 			}

@@ -18,9 +18,8 @@ namespace SwfPostprocessor.CydaTo.Modifier.GeneralModifiers
 				var next = GetCommandAtIndexAsOp(instructions, index + 1, Op.Pop);
 				if (next != null)
 				{
-					var callprop = command;
 					var callpropvoid = Translator.ToCommand((byte)Op.CallPropertyVoid);
-					foreach (var parameter in callprop.Parameters)
+					foreach (var parameter in command.Parameters)
 					{
 						callpropvoid.Parameters.Add(parameter);
 					}

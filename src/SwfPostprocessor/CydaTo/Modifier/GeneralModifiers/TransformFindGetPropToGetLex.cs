@@ -40,7 +40,7 @@ namespace SwfPostprocessor.CydaTo.Modifier.GeneralModifiers
 		{
 			if (command.OpCodeAsEnum == Op.FindPropertyStrict)
 			{
-				var lookAhead = SwfLibrary.Abc.Utils.NameUtil.ResolveMultiname(abc, (SwfLibrary.Types.U30)((Avm2Command)instructions[index]).Parameters[0]);
+				var lookAhead = SwfLibrary.Abc.Utils.NameUtil.ResolveMultiname(abc, (SwfLibrary.Types.U30)command.Parameters[0]);
 				if (lookAhead == "public::__convtouint")
 				{
 					// Reads index+2 without a bounds check, so the marker must be followed by at
