@@ -323,11 +323,11 @@ namespace SwfPostprocessor.Configuration {
             var cydaTo = new CompilerUnity(swf, ModifierMode, NativeSkip, RemoveMopsWorkaround);
             cydaTo.Compile();
 
-            var debinary = new DefineBinaryTagReplacer(swf);           
-            debinary.Replace();
+            var binaryReplacer = new DefineBinaryTagReplacer(swf);           
+            binaryReplacer.Replace();
 
             if (InjectTelemetry)
-                new CydaTo.AdvancedTelemetryInjection(swf).Inject();
+                new AdvancedTelemetryInjection(swf).Inject();
 
             var fileoutput = GetFileOutput();        
             swf.Write(fileoutput, Compression);

@@ -52,16 +52,16 @@ namespace SwfPostprocessor.CydaTo.Modifier
 		/// <summary>
 		/// Assumes the command's first parameter is a U30 index into the multiname table.
 		/// </summary>
-		static string ResolveMultiname(Abc46 abc, Avm2Command nextCommand)
+		static string ResolveMultiname(Abc46 abc, Avm2Command command)
 		{
-			int indexOfConst = (int)((U30) nextCommand.Parameters[0]).Value;
+			int indexOfConst = (int)((U30) command.Parameters[0]).Value;
 			var multinameInfo = abc.ConstantPool.MultinameTable[indexOfConst];
 			return NameUtil.ResolveMultiname(abc, multinameInfo);
 		}
 
-		protected object GetPushStringString(Abc46 abc, U30 jmpstringIndex)
+		protected object GetPushStringString(Abc46 abc, U30 stringIndex)
 		{
-			return abc.ConstantPool.StringTable[(int)jmpstringIndex.Value];
+			return abc.ConstantPool.StringTable[(int)stringIndex.Value];
 		}
 
 		protected MultinameInfo GetMultiNameInfoFor(Abc46 abc, Avm2Command command)
